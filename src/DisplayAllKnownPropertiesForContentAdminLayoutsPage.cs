@@ -13,7 +13,6 @@ using System.Web;
 using Microsoft.Office.Server.Search.Administration;
 using System.Data;
 using System.Data.Sql;
-using Microsoft.Office.Server.Utilities;
 
 #endregion
 

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Web.UI.WebControls;
 using Microsoft.Office.Server;
 using Microsoft.Office.Server.Search.Administration;
-using Microsoft.Office.Server.Utilities;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebControls;
 using System.Security.Permissions;

@@ -3,7 +3,6 @@
 using System.Linq;
 using Microsoft.Office.Server;
 using Microsoft.Office.Server.Search.Administration;
-using Microsoft.Office.Server.Utilities;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebControls;
 using System.Security.Permissions;
