@@ -16,44 +16,28 @@ using System.Web.Hosting;
 
 namespace StandIn.Host
 {
-    /// <summary>
-    /// The web server; an instance runs in ASP.NET's application domain and serves requests there.
-    /// </summary>
+    /// <summary>The web server; an instance runs in ASP.NET's application domain and serves requests there.</summary>
     public class Program : MarshalByRefObject
     {
         #region Start
 
-        /// <summary>
-        /// Serves web/ with the farm file: Host.exe [port, 8080] [farm file, stubs/farm.xml].
-        /// </summary>
+        /// <summary>Serves web/ on http://localhost:PORT/ with the farm file: Host.exe [PORT, 8080] [farm file, stubs/farm.xml].</summary>
         public static void Main (string[] args)
         {
-            int port = args.Length > 0 ? int.Parse (args [0]) : 8080;
+            string port = args.Length > 0 ? args [0] : "8080";
             string web = Path.GetDirectoryName (Path.GetDirectoryName (typeof (Program).Assembly.Location));
-
-            Start (port, args.Length > 1 ? args [1] : "stubs/farm.xml", web);
-            Console.WriteLine ("Serving {0} on http://localhost:{1}/", web, port);
-            Thread.Sleep (Timeout.Infinite);
-        }
-
-        /// <summary>
-        /// Listens on http://localhost:port/ and serves web/ from a background thread.
-        /// </summary>
-        public static void Start (int port, string farm, string web)
-        {
-            Environment.SetEnvironmentVariable ("SHAREPOINT_FARM", Path.GetFullPath (farm));
-
-            Program application = (Program) ApplicationHost.CreateApplicationHost (typeof (Program), "/", Path.GetFullPath (web));
             HttpListener listener = new HttpListener ();
 
-            listener.Prefixes.Add (string.Format ("http://localhost:{0}/", port));
-            listener.Start ();
+            Environment.SetEnvironmentVariable ("SHAREPOINT_FARM", Path.GetFullPath (args.Length > 1 ? args [1] : "stubs/farm.xml"));
+            Program application = (Program) ApplicationHost.CreateApplicationHost (typeof (Program), "/", web);
 
-            new Thread (() => {
-                while (true) {
-                    Serve (application, listener.GetContext ());
-                }
-            }) { IsBackground = true }.Start ();
+            listener.Prefixes.Add ("http://localhost:" + port + "/");
+            listener.Start ();
+            Console.WriteLine ("Serving {0} on http://localhost:{1}/", web, port);
+
+            while (true) {
+                Serve (application, listener.GetContext ());
+            }
         }
 
         private static void Serve (Program application, HttpListenerContext context)
@@ -71,6 +55,7 @@ namespace StandIn.Host
                     body.ToArray (), out status, out responseHeaders);
 
                 context.Response.StatusCode = status;
+                // The listener writes the body chunked, so ASP.NET's Content-Length is left out.
                 for (int i = 0; i < responseHeaders.Length; i += 2) {
                     if (responseHeaders [i] != "Content-Length")
                         context.Response.AddHeader (responseHeaders [i], responseHeaders [i + 1]);
@@ -87,9 +72,7 @@ namespace StandIn.Host
 
         #region Application Domain
 
-        /// <summary>
-        /// Runs one request through ASP.NET and gives back its status, headers and body.
-        /// </summary>
+        /// <summary>Runs one request through ASP.NET and gives back its status, headers and body.</summary>
         public byte[] Process (string verb, string rawUrl, string[] headers, byte[] body, out int status, out string[] responseHeaders)
         {
             WorkerRequest request = new WorkerRequest (verb, rawUrl, headers, body);
@@ -102,9 +85,7 @@ namespace StandIn.Host
             return request.Output.ToArray ();
         }
 
-        /// <summary>
-        /// Keeps the application domain's object for as long as the host runs.
-        /// </summary>
+        /// <summary>Keeps the application domain's object for as long as the host runs.</summary>
         public override object InitializeLifetimeService ()
         {
             return null;
@@ -113,9 +94,7 @@ namespace StandIn.Host
         #endregion
     }
 
-    /// <summary>
-    /// One request as the browser sent it, and the response that ASP.NET writes.
-    /// </summary>
+    /// <summary>One request as the browser sent it, and the response that ASP.NET writes.</summary>
     internal class WorkerRequest : SimpleWorkerRequest
     {
         private readonly string verb;
@@ -143,10 +122,8 @@ namespace StandIn.Host
 
         public override string GetHttpVerbName () { return verb; }
         public override string GetRawUrl () { return rawUrl; }
-        public override string GetUriPath () { return path; }
         public override string GetFilePath () { return path; }
         public override string GetPathInfo () { return string.Empty; }
-        public override string GetFilePathTranslated () { return Path.Combine (HttpRuntime.AppDomainAppPath, path.TrimStart ('/')); }
         public override string GetServerName () { return host.Host; }
         public override int GetLocalPort () { return host.Port; }
         public override byte[] GetPreloadedEntityBody () { return body; }

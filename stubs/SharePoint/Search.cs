@@ -18,14 +18,10 @@ using Microsoft.SharePoint;
 
 namespace Microsoft.Office.Server
 {
-    /// <summary>
-    /// The server context of a site collection.
-    /// </summary>
+    /// <summary>The server context of a site collection.</summary>
     public class ServerContext
     {
-        /// <summary>
-        /// The server context of the site collection; the farm has one search.
-        /// </summary>
+        /// <summary>The server context of the site collection; the farm has one search.</summary>
         public static ServerContext GetContext (SPSite site)
         {
             return new ServerContext ();
@@ -35,14 +31,10 @@ namespace Microsoft.Office.Server
 
 namespace Microsoft.Office.Server.Diagnostics
 {
-    /// <summary>
-    /// The server log.
-    /// </summary>
+    /// <summary>The server log.</summary>
     public static class PortalLog
     {
-        /// <summary>
-        /// Writes the formatted line to standard error.
-        /// </summary>
+        /// <summary>Writes the formatted line to standard error.</summary>
         public static void LogString (string format, params object[] args)
         {
             Console.Error.WriteLine (format, args);
@@ -52,35 +44,25 @@ namespace Microsoft.Office.Server.Diagnostics
 
 namespace Microsoft.Office.Server.Search.Administration
 {
-    /// <summary>
-    /// The search of a server context.
-    /// </summary>
+    /// <summary>The search of a server context.</summary>
     public class SearchContext
     {
-        /// <summary>
-        /// The search of the server context.
-        /// </summary>
+        /// <summary>The search of the server context.</summary>
         public static SearchContext GetContext (ServerContext context)
         {
             return new SearchContext ();
         }
     }
 
-    /// <summary>
-    /// The search schema.
-    /// </summary>
+    /// <summary>The search schema.</summary>
     public class Schema
     {
-        /// <summary>
-        /// The schema of the search.
-        /// </summary>
+        /// <summary>The schema of the search.</summary>
         public Schema (SearchContext context)
         {
         }
 
-        /// <summary>
-        /// The managed properties: the reported properties of the farm file that have a weight.
-        /// </summary>
+        /// <summary>The managed properties: the reported properties of the farm file that have a weight.</summary>
         public IEnumerable<ManagedProperty> AllManagedProperties
         {
             get { return Managed; }
@@ -92,9 +74,7 @@ namespace Microsoft.Office.Server.Search.Administration
         }
     }
 
-    /// <summary>
-    /// A managed property and the crawled properties mapped to it.
-    /// </summary>
+    /// <summary>A managed property and the crawled properties mapped to it.</summary>
     public class ManagedProperty
     {
         private readonly XElement element;
@@ -104,34 +84,25 @@ namespace Microsoft.Office.Server.Search.Administration
             this.element = element;
         }
 
-        /// <summary>
-        /// The name of the property.
-        /// </summary>
+        /// <summary>The name of the property.</summary>
         public string Name
         {
             get { return (string) element.Attribute ("name"); }
         }
 
-        /// <summary>
-        /// The weight of the property.
-        /// </summary>
+        /// <summary>The weight of the property.</summary>
         public float Weight
         {
             get { return (float) element.Attribute ("weight"); }
         }
 
-        /// <summary>
-        /// The names of the crawled properties mapped to this property.
-        /// </summary>
+        /// <summary>The names of the crawled properties mapped to this property.</summary>
         public List<string> GetMappings ()
         {
             return ((string) element.Attribute ("crawled") ?? string.Empty).Split ((char[]) null, StringSplitOptions.RemoveEmptyEntries).ToList ();
         }
 
-        /// <summary>
-        /// The number of files with a value for this property, at most the farm's limit, which
-        /// is then a lower bound.
-        /// </summary>
+        /// <summary>The number of files with a value for this property, at most the farm's limit, which is then a lower bound.</summary>
         public int GetDocumentsFound (out bool lowerBound)
         {
             int limit = (int) element.Parent.Attribute ("documentLimit");
@@ -154,39 +125,29 @@ namespace Microsoft.Office.Server.Search.Administration
 
 namespace Microsoft.Office.Server.Search.Query
 {
-    /// <summary>
-    /// The result tables that a query asks for.
-    /// </summary>
+    /// <summary>The result tables that a query asks for.</summary>
     [Flags]
     public enum ResultType
     {
-        /// <summary>No results.</summary>
-        None = 0,
         /// <summary>The files that match the query.</summary>
         RelevantResults = 1,
     }
 
-    /// <summary>
-    /// How a query is authenticated.
-    /// </summary>
+    /// <summary>How a query is authenticated.</summary>
     public enum QueryAuthenticationType
     {
         /// <summary>As the Windows user of the request.</summary>
         NtAuthenticatedQuery,
     }
 
-    /// <summary>
-    /// Which words of the term a match must hold.
-    /// </summary>
+    /// <summary>Which words of the term a match must hold.</summary>
     public enum KeywordInclusion
     {
         /// <summary>Every word.</summary>
         AllKeywords,
     }
 
-    /// <summary>
-    /// A property that the query engine reports.
-    /// </summary>
+    /// <summary>A property that the query engine reports.</summary>
     public class PropertyInformation
     {
         /// <summary>The name of the property.</summary>
@@ -202,14 +163,10 @@ namespace Microsoft.Office.Server.Search.Query
         public bool Retrievable { get; internal set; }
     }
 
-    /// <summary>
-    /// A query in the full-text SQL syntax: select columns from scope() where freetext(property, 'term').
-    /// </summary>
+    /// <summary>A query in the full-text SQL syntax: select columns from scope() where freetext(property, 'term').</summary>
     public class FullTextSqlQuery : IDisposable
     {
-        /// <summary>
-        /// A query on the search of the server context.
-        /// </summary>
+        /// <summary>A query on the search of the server context.</summary>
         public FullTextSqlQuery (ServerContext context)
         {
         }
@@ -235,9 +192,7 @@ namespace Microsoft.Office.Server.Search.Query
         /// <summary>The most rows returned.</summary>
         public int RowLimit { get; set; }
 
-        /// <summary>
-        /// The properties that the query engine reports.
-        /// </summary>
+        /// <summary>The properties that the query engine reports.</summary>
         public PropertyInformation[] GetProperties ()
         {
             return Farm.Root.Element ("schema").Elements ("property").Select (p => new PropertyInformation {
@@ -248,10 +203,7 @@ namespace Microsoft.Office.Server.Search.Query
             }).ToArray ();
         }
 
-        /// <summary>
-        /// Finds the files of the site collection whose value for the property holds every word
-        /// of the term, ignoring case.
-        /// </summary>
+        /// <summary>Finds the files of the site collection whose value for the property holds every word of the term, ignoring case.</summary>
         public ResultTableCollection Execute ()
         {
             Match query = Regex.Match (QueryText, @"^select (.+) from scope\(\) where freetext\((\w+), '((?:[^']|'')*)'\)$", RegexOptions.IgnoreCase);
@@ -294,24 +246,18 @@ namespace Microsoft.Office.Server.Search.Query
             return results;
         }
 
-        /// <summary>
-        /// Releases the query.
-        /// </summary>
+        /// <summary>Releases the query.</summary>
         public void Dispose ()
         {
         }
     }
 
-    /// <summary>
-    /// The result tables of a query, by type.
-    /// </summary>
+    /// <summary>The result tables of a query, by type.</summary>
     public class ResultTableCollection : Dictionary<ResultType, ResultTable>
     {
     }
 
-    /// <summary>
-    /// A table of results, read as a data reader.
-    /// </summary>
+    /// <summary>A table of results, read as a data reader.</summary>
     public class ResultTable : DbDataReader
     {
         private readonly DataTableReader reader;
