@@ -24,6 +24,7 @@ namespace VELNETRA.Search.Utilities.Tests
         public readonly string Site;
         public readonly StringBuilder Log = new StringBuilder ();
         private readonly Process host;
+        private readonly string farm = Path.GetTempFileName ();
 
         public HostFixture ()
         {
@@ -33,7 +34,6 @@ namespace VELNETRA.Search.Utilities.Tests
             probe.Stop ();
 
             string root = Path.GetFullPath (Path.Combine (AppDomain.CurrentDomain.BaseDirectory, "../../.."));
-            string farm = Path.GetTempFileName ();
             Site = "http://localhost:" + port;
             File.WriteAllText (farm, File.ReadAllText (Path.Combine (root, "stubs/farm.xml")).Replace ("http://localhost:8080", Site));
 
@@ -48,6 +48,7 @@ namespace VELNETRA.Search.Utilities.Tests
         public void Dispose ()
         {
             host.Kill ();
+            File.Delete (farm);
         }
     }
 
