@@ -214,6 +214,7 @@ namespace Microsoft.Office.Server.Search.Query
             string[] columns = query.Groups [1].Value.Split (',').Select (column => column.Trim ()).ToArray ();
             string[] words = query.Groups [3].Value.Replace ("''", "'").Split ((char[]) null, StringSplitOptions.RemoveEmptyEntries);
             ManagedProperty property = Schema.Managed.FirstOrDefault (p => p.Name == query.Groups [2].Value);
+            ManagedProperty[] columnProperties = columns.Select (column => Schema.Managed.FirstOrDefault (p => p.Name == column)).ToArray ();
             SPSite site = new SPSite (SiteContext.AbsoluteUri);
             DataTable table = new DataTable ();
 
@@ -227,9 +228,9 @@ namespace Microsoft.Office.Server.Search.Query
                 if (null == value || !words.All (word => value.IndexOf (word, StringComparison.OrdinalIgnoreCase) >= 0))
                     continue;
 
-                object[] row = columns.Select (column => string.Equals (column, "URL", StringComparison.OrdinalIgnoreCase)
+                object[] row = columns.Select ((column, i) => string.Equals (column, "URL", StringComparison.OrdinalIgnoreCase)
                     ? site.Url + "/" + (string) file.Attribute ("url")
-                    : Schema.Managed.Where (p => p.Name == column).Select (p => p.ValueIn (file)).FirstOrDefault ()).ToArray ();
+                    : null == columnProperties [i] ? null : columnProperties [i].ValueIn (file)).ToArray ();
 
                 if (TrimDuplicates && table.Rows.Cast<DataRow> ().Any (earlier => earlier.ItemArray.SequenceEqual (row.Select (cell => cell ?? DBNull.Value))))
                     continue;
