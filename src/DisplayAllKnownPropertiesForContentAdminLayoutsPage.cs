@@ -112,11 +112,11 @@ namespace VELNETRA.Search.Utilities
                 string webUrl = contextSite.Url;
                 string fileComponent = ItemUrl.Replace (webUrl, string.Empty);
 
-                string path = fileComponent;
+                string path = fileComponent.Split ("?".ToCharArray ())[0];
 
-                // The query string is cut off before OpenWeb, and false asks for the closest
-                // existing web rather than an exact match, so a path naming a document opens its
-                // containing web.
+                // The query string is cut off before OpenWeb and the object lookup, and false asks
+                // for the closest existing web rather than an exact match, so a path naming a
+                // document opens its containing web.
                 using (SPWeb web = contextSite.OpenWeb (fileComponent.Split ("?".ToCharArray ())[0], false)) {
                     try {
 

@@ -102,15 +102,17 @@ namespace VELNETRA.Search.Utilities.Tests
         [Fact]
         public void FilePropertyBagShowsOneRowPerProperty ()
         {
-            string html = Get ("DisplayAllKnownPropertiesForContent.aspx?Url=" + Uri.EscapeDataString (host.Site + "/Docs/budget-2026.xlsx"));
+            foreach (string query in new[] { "", "?v=1" }) {
+                string html = Get ("DisplayAllKnownPropertiesForContent.aspx?Url=" + Uri.EscapeDataString (host.Site + "/Docs/budget-2026.xlsx" + query));
 
-            Assert.Equal (new[] { "Author|Ann Lee|", "Title|Budget 2026|", "vti_filesize|18234|" }, Rows (html).OrderBy (row => row, StringComparer.Ordinal));
+                Assert.Equal (new[] { "Author|Ann Lee|", "Title|Budget 2026|", "vti_filesize|18234|" }, Rows (html).OrderBy (row => row, StringComparer.Ordinal));
+            }
         }
 
         [Fact]
         public void NoFileAtUrlShowsNoRowsAndAUrlOutsideEverySiteFails ()
         {
-            foreach (string query in new[] { "", "?Url=", "?Url=http%3A%2F%2Flocalhost%2Fa%20b", "?Url=/Lists/Tasks/1_.000", "?Url=/Docs/none.docx", "?Url=/Docs/budget-2026.xlsx%3Fv%3D1" }) {
+            foreach (string query in new[] { "", "?Url=", "?Url=http%3A%2F%2Flocalhost%2Fa%20b", "?Url=/Lists/Tasks/1_.000", "?Url=/Docs/none.docx" }) {
                 Assert.Empty (Rows (Get ("DisplayAllKnownPropertiesForContent.aspx" + query.Replace ("=/", "=" + host.Site + "/"))));
             }
 
