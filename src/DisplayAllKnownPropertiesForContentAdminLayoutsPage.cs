@@ -117,7 +117,7 @@ namespace VELNETRA.Search.Utilities
                 // The query string is cut off before OpenWeb and the object lookup, and false asks
                 // for the closest existing web rather than an exact match, so a path naming a
                 // document opens its containing web.
-                using (SPWeb web = contextSite.OpenWeb (fileComponent.Split ("?".ToCharArray ())[0], false)) {
+                using (SPWeb web = contextSite.OpenWeb (path, false)) {
                     try {
 
                         Dictionary<string, string> results = GeneratePropertiesFromItemInWeb (path, web);
