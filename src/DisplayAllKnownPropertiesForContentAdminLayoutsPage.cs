@@ -120,8 +120,7 @@ namespace VELNETRA.Search.Utilities
                 using (SPWeb web = contextSite.OpenWeb (path, false)) {
                     try {
 
-                        Dictionary<string, string> results = GeneratePropertiesFromItemInWeb (path, web);
-                        return results;
+                        return GeneratePropertiesFromItemInWeb (path, web);
 
                     } catch {
                         return null;
