@@ -129,9 +129,9 @@ namespace VELNETRA.Search.Utilities
             }
         }
 
-        private static Dictionary<string, string> GeneratePropertiesFromItemInWeb (string fileComponent, SPWeb web)
+        private static Dictionary<string, string> GeneratePropertiesFromItemInWeb (string path, SPWeb web)
         {
-            object itemObject = web.GetObject (fileComponent);
+            object itemObject = web.GetObject (path);
 
             var itemAtPath = GetFileOrNull (itemObject);
 
