@@ -146,7 +146,7 @@ namespace VELNETRA.Search.Utilities
                 fullTextQuery.AuthenticationType = Microsoft.Office.Server.Search.Query.QueryAuthenticationType.NtAuthenticatedQuery;
                 fullTextQuery.TrimDuplicates = true;
                 fullTextQuery.KeywordInclusion = KeywordInclusion.AllKeywords;
-                fullTextQuery.SiteContext = new Uri (searchScopeSite.Url.ToString ());
+                fullTextQuery.SiteContext = new Uri (searchScopeSite.Url);
                 // At most 20 relevant results come back per search, after duplicates are trimmed.
                 fullTextQuery.RowLimit = 20;
                 resultCollection = fullTextQuery.Execute ();
