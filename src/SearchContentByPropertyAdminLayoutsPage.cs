@@ -143,7 +143,7 @@ namespace VELNETRA.Search.Utilities
 
                 fullTextQuery.QueryText = string.Format ("select Title, URL from scope() where freetext({0}, '{1}')", safeFieldName, safeSearchTerm);
                 fullTextQuery.ResultTypes = ResultType.RelevantResults;
-                fullTextQuery.AuthenticationType = Microsoft.Office.Server.Search.Query.QueryAuthenticationType.NtAuthenticatedQuery;
+                fullTextQuery.AuthenticationType = QueryAuthenticationType.NtAuthenticatedQuery;
                 fullTextQuery.TrimDuplicates = true;
                 fullTextQuery.KeywordInclusion = KeywordInclusion.AllKeywords;
                 fullTextQuery.SiteContext = new Uri (searchScopeSite.Url);
@@ -155,7 +155,7 @@ namespace VELNETRA.Search.Utilities
                 results = new DataTable ();
 
                 //Load DataTable with either a DataReader or an ItemTable
-                results.Load (itemTable, System.Data.LoadOption.OverwriteChanges);
+                results.Load (itemTable, LoadOption.OverwriteChanges);
             }
 
             return results;
