@@ -44,7 +44,7 @@ namespace VELNETRA.Search.Utilities
 
         #endregion
 
-        #region Path Properties
+        #region Properties
 
         private SearchContext SearchContext { get; set; }
         private ServerContext ServerContext { get; set; }

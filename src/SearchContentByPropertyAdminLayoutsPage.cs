@@ -30,7 +30,7 @@ namespace VELNETRA.Search.Utilities
 
         #endregion
 
-        #region Path Properties
+        #region Properties
 
         private string FieldName { get; set; }
 
